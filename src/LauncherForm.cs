@@ -1,0 +1,209 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace RalmeVex {
+    // The main window: the settings, the mod build and the game.
+    internal class LauncherForm : Form {
+        readonly LauncherSettings settings;
+        readonly TextBox dataRoot, ps3Root, username, serverAddress, publicIp;
+        readonly ComboBox mode = new ComboBox();
+        readonly ProgressStrip progress = new ProgressStrip();
+        readonly Label status = new Label();
+        readonly FlatButton play = new FlatButton("PLAY", true);
+        Process game;
+
+        public LauncherForm() {
+            Theme.LoadFonts();
+            settings = LauncherSettings.Load();
+            Text = "RalmeVex";
+            BackColor = Theme.Back;
+            ForeColor = Theme.Text;
+            Font = Theme.Medium(10);
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+
+            var gameSection = AddSection("GAME", 12, 2);
+            dataRoot = AddField(gameSection, 0, "Data folder", settings.DataRoot, true);
+            ps3Root = AddField(gameSection, 1, "PS3 folder", settings.Ps3Root, true);
+            var online = AddSection("ONLINE", gameSection.Bottom + 12, 4);
+            username = AddField(online, 0, "Username", settings.Username, false);
+            mode.DropDownStyle = ComboBoxStyle.DropDownList;
+            mode.FlatStyle = FlatStyle.Flat;
+            mode.BackColor = Theme.Field;
+            mode.ForeColor = Theme.Text;
+            mode.Items.AddRange(new object[] { "offline", "host", "join" });
+            mode.SelectedItem = settings.Mode;
+            if (mode.SelectedIndex < 0) mode.SelectedIndex = 0;
+            Place(online, 1, "Mode", mode, 140);
+            serverAddress = AddField(online, 2, "Server address", settings.ServerAddress, false);
+            publicIp = AddField(online, 3, "Public IP", settings.PublicIp, false);
+
+            progress.SetBounds(12, online.Bottom + 12, 536, 6);
+            status.SetBounds(12, progress.Bottom + 8, 536, 22);
+            status.ForeColor = Theme.Dim;
+            play.SetBounds(388, status.Bottom + 8, 160, 44);
+            play.Font = Theme.Heavy(14);
+            play.Click += (s, e) => Play();
+            Controls.AddRange(new Control[] { progress, status, play });
+            ClientSize = new Size(560, play.Bottom + 12);
+        }
+
+        Section AddSection(string title, int top, int rows) {
+            var section = new Section(title);
+            section.SetBounds(12, top, 536, 44 + rows * 34 + 6);
+            Controls.Add(section);
+            return section;
+        }
+
+        // A label and its control on row `row` of a section.
+        void Place(Section section, int row, string label, Control field, int width) {
+            int top = section.Padding.Top + row * 34;
+            var caption = new Label { Text = label, ForeColor = Theme.Dim, AutoSize = false };
+            caption.SetBounds(section.Padding.Left, top + 3, 120, 22);
+            field.SetBounds(section.Padding.Left + 124, top, width, 26);
+            section.Controls.Add(caption);
+            section.Controls.Add(field);
+        }
+
+        TextBox AddField(Section section, int row, string label, string value, bool browse) {
+            var box = new TextBox { Text = value, BackColor = Theme.Field, ForeColor = Theme.Text,
+                                    BorderStyle = BorderStyle.FixedSingle };
+            int width = section.Width - section.Padding.Horizontal - 124;
+            Place(section, row, label, box, browse ? width - 92 : width);
+            if (browse) {
+                var button = new FlatButton("Browse", false);
+                button.SetBounds(box.Right + 8, box.Top, 84, 26);
+                button.Click += (s, e) => {
+                    using (var dialog = new FolderBrowserDialog { SelectedPath = box.Text })
+                        if (dialog.ShowDialog(this) == DialogResult.OK) box.Text = dialog.SelectedPath;
+                };
+                section.Controls.Add(button);
+            }
+            return box;
+        }
+
+        // Fields into the settings, then to launcher.ini.
+        void SaveFields() {
+            settings.DataRoot = dataRoot.Text.Trim();
+            settings.Ps3Root = ps3Root.Text.Trim();
+            settings.Username = username.Text.Trim();
+            settings.Mode = (string)mode.SelectedItem;
+            settings.ServerAddress = serverAddress.Text.Trim();
+            settings.PublicIp = publicIp.Text.Trim();
+            settings.Save();
+        }
+
+        void SetStatus(string text) {
+            status.Text = text;
+        }
+
+        // On the UI thread once the window exists; before that (--build-mod) right here.
+        void Ui(Action action) {
+            if (IsHandleCreated) BeginInvoke(action); else action();
+        }
+
+        /// <summary>
+        /// Copies the mod into the data folder and writes the game config; null when done, else
+        /// why it stopped.
+        /// </summary>
+        string BuildMod() {
+            if (settings.DataRoot == "") return "Choose the data folder first";
+            string mods = AppDir.Find("mods", "mods\\out");
+            if (mods == null) return "The mods folder is missing";
+            try {
+                string[] files = Directory.GetFiles(mods, "*", SearchOption.AllDirectories);
+                for (int i = 0; i < files.Length; i++) {
+                    string target = Path.Combine(settings.DataRoot,
+                                                 files[i].Substring(mods.Length).TrimStart('/', '\\'));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(files[i], target, true);
+                    double done = (i + 1.0) / files.Length;
+                    Ui(() => progress.Fraction = done);
+                }
+                File.WriteAllText(Path.Combine(AppDir.Path, "tormetro10.toml"), GameConfig(),
+                                  new UTF8Encoding(false));
+            } catch (Exception e) {
+                return "Mod build failed: " + e.Message;
+            }
+            return null;
+        }
+
+        // The game config template: top-level keys as TOML basic strings, LF endings.
+        string GameConfig() {
+            var toml = new StringBuilder();
+            foreach (var kv in new[] {
+                new[] { "gpu_plugin", settings.Renderer }, new[] { "data_root", settings.DataRoot },
+                new[] { "ps3_root", settings.Ps3Root }, new[] { "username", settings.Username },
+                new[] { "mode", settings.Mode }, new[] { "server_address", settings.ServerAddress } })
+                toml.Append(kv[0]).Append(" = \"")
+                    .Append(kv[1].Replace("\\", "\\\\").Replace("\"", "\\\"")).Append("\"\n");
+            return toml.ToString();
+        }
+
+        public void BuildModAndExit() {
+            SaveFields();
+            string error = BuildMod();
+            if (error != null) {
+                SetStatus(error);
+                Console.Error.WriteLine(status.Text);
+            }
+            Environment.Exit(error == null ? 0 : 1);
+        }
+
+        void Play() {
+            if (game != null) return;
+            SaveFields();
+            play.Enabled = false;
+            SetStatus("Building the mod...");
+            ThreadPool.QueueUserWorkItem(_ => {
+                string error = BuildMod();
+                Ui(() => {
+                    if (error == null) StartGame();
+                    else { SetStatus(error); play.Enabled = true; }
+                });
+            });
+        }
+
+        void StartGame() {
+            string exe = Path.Combine(AppDir.Path, "tormetro10.exe");
+            if (!File.Exists(exe)) {
+                SetStatus("tormetro10.exe is missing from " + AppDir.Path);
+                play.Enabled = true;
+                return;
+            }
+            game = new Process { EnableRaisingEvents = true, StartInfo = new ProcessStartInfo(exe) {
+                WorkingDirectory = AppDir.Path, UseShellExecute = false } };
+            game.Exited += (s, e) => GameExited();
+            try {
+                game.Start();
+            } catch (Exception e) {
+                game = null;
+                SetStatus("The game did not start: " + e.Message);
+                play.Enabled = true;
+                return;
+            }
+            SetStatus("Game running");
+        }
+
+        // On the process's worker thread.
+        void GameExited() {
+            try {
+                BeginInvoke((Action)(() => {
+                    game = null;
+                    play.Enabled = true;
+                    SetStatus("Game closed");
+                }));
+            } catch (InvalidOperationException) { }
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e) {
+            SaveFields();
+            base.OnFormClosing(e);
+        }
+    }
+}

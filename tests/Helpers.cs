@@ -1,0 +1,70 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RalmeVex.Tests {
+    // Runs a LauncherForm on its own UI thread, as Program.Main does, from the test folder's
+    // launcher.ini.
+    sealed class FormDriver : IDisposable {
+        public readonly LauncherForm Form;
+        readonly Thread thread;
+
+        public FormDriver(string launcherIni) {
+            File.WriteAllText(Path.Combine(AppDir.Path, "launcher.ini"), launcherIni);
+            File.Delete(Path.Combine(AppDir.Path, "tormetro10.toml"));
+            var shown = new ManualResetEvent(false);
+            LauncherForm form = null;
+            thread = new Thread(() => {
+                form = new LauncherForm();
+                form.Shown += (s, e) => shown.Set();
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(shown.WaitOne(20000), "the window did not open");
+            Form = form;
+        }
+
+        public T Get<T>(string field) {
+            return On(() => (T)typeof(LauncherForm)
+                .GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form));
+        }
+
+        public T On<T>(Func<T> read) {
+            return (T)Form.Invoke(read);
+        }
+
+        public void Do(Action action) {
+            Form.Invoke(action);
+        }
+
+        public void Click(string button) {
+            Do(() => Get<Button>(button).PerformClick());
+        }
+
+        public void Dispose() {
+            var game = Get<Process>("game");
+            if (game != null) try { game.Kill(); } catch { }
+            Do(Form.Close);
+            thread.Join(20000);
+        }
+
+        public static void WaitFor(Func<bool> condition, string what, int ms = 20000) {
+            var clock = Stopwatch.StartNew();
+            while (!condition()) {
+                if (clock.ElapsedMilliseconds > ms) throw new TimeoutException(what);
+                Thread.Sleep(100);
+            }
+        }
+
+        public static string TempDir() {
+            string dir = Path.Combine(Path.GetTempPath(), "rvx-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
