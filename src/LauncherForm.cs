@@ -2,12 +2,15 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
 namespace RalmeVex {
-    // The main window: the settings, the mod build and the game.
+    // The main window: the settings, the mod build, the game and router ports.
     internal class LauncherForm : Form {
         readonly LauncherSettings settings;
         readonly TextBox dataRoot, ps3Root, username, serverAddress, publicIp;
@@ -16,6 +19,10 @@ namespace RalmeVex {
         readonly Label status = new Label();
         readonly FlatButton play = new FlatButton("PLAY", true);
         Process game;
+
+        static string GameExe {
+            get { return Path.Combine(AppDir.Path, "tormetro10.exe"); }
+        }
 
         public LauncherForm() {
             Theme.LoadFonts();
@@ -161,22 +168,63 @@ namespace RalmeVex {
             play.Enabled = false;
             SetStatus("Building the mod...");
             ThreadPool.QueueUserWorkItem(_ => {
-                string error = BuildMod();
+                string error = BuildMod(), note = null;
+                if (error == null && settings.Mode == "host") note = OpenHostPorts();
                 Ui(() => {
-                    if (error == null) StartGame();
+                    if (error == null) StartGame(note);
                     else { SetStatus(error); play.Enabled = true; }
                 });
             });
         }
 
-        void StartGame() {
-            string exe = Path.Combine(AppDir.Path, "tormetro10.exe");
-            if (!File.Exists(exe)) {
+        // Off the UI thread: the firewall rule once, then the router ports; why the router did not
+        // open them, or null.
+        string OpenHostPorts() {
+            if (!settings.FirewallDone) {
+                try {
+                    using (var netsh = Process.Start(new ProcessStartInfo("netsh",
+                        "advfirewall firewall add rule name=\"TORMETRO 10 Server\" dir=in action=allow " +
+                        "program=\"" + GameExe + "\" enable=yes") { Verb = "runas", UseShellExecute = true })) {
+                        netsh.WaitForExit();
+                        if (netsh.ExitCode == 0) {
+                            settings.FirewallDone = true;
+                            settings.Save();
+                        }
+                    }
+                } catch (Exception) { }   // elevation declined: asked again on the next Play
+            }
+            string externalIp, why;
+            Upnp.OpenPorts(LanIp(), out externalIp, out why);
+            if (externalIp != null) {
+                settings.PublicIp = externalIp;
+                settings.Save();
+                Ui(() => publicIp.Text = externalIp);
+            }
+            return why;
+        }
+
+        // The IPv4 address of the first adapter that is up, not loopback, and has an IPv4 gateway.
+        static string LanIp() {
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces()) {
+                if (nic.OperationalStatus != OperationalStatus.Up ||
+                    nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                IPInterfaceProperties props = nic.GetIPProperties();
+                if (!props.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
+                    continue;
+                foreach (UnicastIPAddressInformation address in props.UnicastAddresses)
+                    if (address.Address.AddressFamily == AddressFamily.InterNetwork)
+                        return address.Address.ToString();
+            }
+            return null;
+        }
+
+        void StartGame(string note) {
+            if (!File.Exists(GameExe)) {
                 SetStatus("tormetro10.exe is missing from " + AppDir.Path);
                 play.Enabled = true;
                 return;
             }
-            game = new Process { EnableRaisingEvents = true, StartInfo = new ProcessStartInfo(exe) {
+            game = new Process { EnableRaisingEvents = true, StartInfo = new ProcessStartInfo(GameExe) {
                 WorkingDirectory = AppDir.Path, UseShellExecute = false } };
             game.Exited += (s, e) => GameExited();
             try {
@@ -187,11 +235,12 @@ namespace RalmeVex {
                 play.Enabled = true;
                 return;
             }
-            SetStatus("Game running");
+            SetStatus(note ?? "Game running");
         }
 
         // On the process's worker thread.
         void GameExited() {
+            Upnp.ClosePorts();
             try {
                 BeginInvoke((Action)(() => {
                     game = null;
@@ -203,6 +252,7 @@ namespace RalmeVex {
 
         protected override void OnFormClosing(FormClosingEventArgs e) {
             SaveFields();
+            Upnp.ClosePorts();
             base.OnFormClosing(e);
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -65,6 +66,32 @@ namespace RalmeVex.Tests {
             string dir = Path.Combine(Path.GetTempPath(), "rvx-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+    }
+
+    // A stand-in run as its own process, its output lines kept.
+    sealed class StandIn : IDisposable {
+        public readonly Process Process;
+        readonly List<string> lines = new List<string>();
+
+        public StandIn(string exe, string args) {
+            Process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
+            Process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            Process.BeginOutputReadLine();
+        }
+
+        public bool Saw(string text) {
+            lock (lines) return lines.Exists(line => line.Contains(text));
+        }
+
+        public void WaitFor(string text) {
+            FormDriver.WaitFor(() => Saw(text), text);
+        }
+
+        public void Dispose() {
+            try { Process.Kill(); } catch { }
+            Process.WaitForExit(10000);
         }
     }
 }
