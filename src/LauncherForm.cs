@@ -10,11 +10,13 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace RalmeVex {
-    // The main window: the settings, the mod build, the game and router ports.
+    // The main window: the settings, the mod build, the game, router ports and the server roster.
     internal class LauncherForm : Form {
         readonly LauncherSettings settings;
         readonly TextBox dataRoot, ps3Root, username, serverAddress, publicIp;
         readonly ComboBox mode = new ComboBox();
+        readonly ListBox roster = new ListBox();
+        readonly System.Windows.Forms.Timer rosterTimer = new System.Windows.Forms.Timer { Interval = 10000 };
         readonly ProgressStrip progress = new ProgressStrip();
         readonly Label status = new Label();
         readonly FlatButton play = new FlatButton("PLAY", true);
@@ -50,7 +52,17 @@ namespace RalmeVex {
             serverAddress = AddField(online, 2, "Server address", settings.ServerAddress, false);
             publicIp = AddField(online, 3, "Public IP", settings.PublicIp, false);
 
-            progress.SetBounds(12, online.Bottom + 12, 536, 6);
+            var server = AddSection("SERVER", online.Bottom + 12, 4);
+            roster.SetBounds(server.Padding.Left, server.Padding.Top, server.Width - server.Padding.Horizontal, 128);
+            roster.BackColor = Theme.Field;
+            roster.ForeColor = Theme.Text;
+            roster.BorderStyle = BorderStyle.None;
+            server.Controls.Add(roster);
+            rosterTimer.Tick += (s, e) => QueryRoster();
+            rosterTimer.Start();
+            Shown += (s, e) => QueryRoster();
+
+            progress.SetBounds(12, server.Bottom + 12, 536, 6);
             status.SetBounds(12, progress.Bottom + 8, 536, 22);
             status.ForeColor = Theme.Dim;
             play.SetBounds(388, status.Bottom + 8, 160, 44);
@@ -111,7 +123,11 @@ namespace RalmeVex {
 
         // On the UI thread once the window exists; before that (--build-mod) right here.
         void Ui(Action action) {
-            if (IsHandleCreated) BeginInvoke(action); else action();
+            if (IsHandleCreated) {
+                try { BeginInvoke(action); } catch (InvalidOperationException) { }   // closing
+            } else if (!IsDisposed) {
+                action();
+            }
         }
 
         /// <summary>
@@ -218,6 +234,31 @@ namespace RalmeVex {
             return null;
         }
 
+        // This machine in host mode, the server address in join mode, none offline.
+        void QueryRoster() {
+            string address = (string)mode.SelectedItem == "host" ? "127.0.0.1"
+                           : (string)mode.SelectedItem == "join" ? serverAddress.Text.Trim() : "";
+            if (address == "") {
+                roster.Items.Clear();
+                return;
+            }
+            ThreadPool.QueueUserWorkItem(_ => {
+                ServerStatus answer = ServerStatus.Query(address);
+                Ui(() => ShowRoster(answer));
+            });
+        }
+
+        void ShowRoster(ServerStatus answer) {
+            roster.Items.Clear();
+            if (answer == null) {
+                roster.Items.Add("Server not answering");
+                return;
+            }
+            foreach (ServerStatus.Player player in answer.Players)
+                roster.Items.Add(player.Name + "  " + player.State +
+                                 (player.Vs.Length > 0 ? "  vs " + string.Join(", ", player.Vs) : ""));
+        }
+
         void StartGame(string note) {
             if (!File.Exists(GameExe)) {
                 SetStatus("tormetro10.exe is missing from " + AppDir.Path);
@@ -252,6 +293,7 @@ namespace RalmeVex {
 
         protected override void OnFormClosing(FormClosingEventArgs e) {
             SaveFields();
+            rosterTimer.Stop();
             Upnp.ClosePorts();
             base.OnFormClosing(e);
         }
