@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -10,7 +11,8 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace RalmeVex {
-    // The main window: the settings, the mod build, the game, router ports and the server roster.
+    // The main window: the settings, the mod build, the game, router ports, the server roster and
+    // Discord.
     internal class LauncherForm : Form {
         readonly LauncherSettings settings;
         readonly TextBox dataRoot, ps3Root, username, serverAddress, publicIp;
@@ -19,7 +21,12 @@ namespace RalmeVex {
         readonly System.Windows.Forms.Timer rosterTimer = new System.Windows.Forms.Timer { Interval = 10000 };
         readonly ProgressStrip progress = new ProgressStrip();
         readonly Label status = new Label();
+        readonly Label discordLabel = new Label(), requestLabel = new Label();
+        readonly FlatButton accept = new FlatButton("Accept", true), decline = new FlatButton("Decline", false);
         readonly FlatButton play = new FlatButton("PLAY", true);
+        readonly DiscordIpc discord;
+        string requestUserId, presenceState;
+        long gameStart;
         Process game;
 
         static string GameExe {
@@ -65,11 +72,29 @@ namespace RalmeVex {
             progress.SetBounds(12, server.Bottom + 12, 536, 6);
             status.SetBounds(12, progress.Bottom + 8, 536, 22);
             status.ForeColor = Theme.Dim;
+            discordLabel.SetBounds(12, status.Bottom + 4, 360, 22);
+            requestLabel.SetBounds(12, discordLabel.Bottom + 8, 200, 22);
+            accept.SetBounds(216, discordLabel.Bottom + 4, 76, 28);
+            decline.SetBounds(298, discordLabel.Bottom + 4, 76, 28);
+            accept.Click += (s, e) => AnswerJoinRequest(true);
+            decline.Click += (s, e) => AnswerJoinRequest(false);
+            ShowJoinRequest(false);
             play.SetBounds(388, status.Bottom + 8, 160, 44);
             play.Font = Theme.Heavy(14);
             play.Click += (s, e) => Play();
-            Controls.AddRange(new Control[] { progress, status, play });
-            ClientSize = new Size(560, play.Bottom + 12);
+            Controls.AddRange(new Control[] { progress, status, discordLabel, requestLabel, accept, decline, play });
+            ClientSize = new Size(560, accept.Bottom + 12);
+
+            DiscordIpc.Register(settings.DiscordAppId);
+            discord = new DiscordIpc(settings.DiscordAppId, this);
+            discord.ConnectionChanged += ShowDiscord;
+            discord.JoinRequest += (userId, name) => {
+                requestUserId = userId;
+                requestLabel.Text = name + " wants to join";
+                ShowJoinRequest(true);
+            };
+            discord.Join += JoinServer;
+            ShowDiscord(false);
         }
 
         Section AddSection(string title, int top, int rows) {
@@ -178,8 +203,46 @@ namespace RalmeVex {
             Environment.Exit(error == null ? 0 : 1);
         }
 
+        void ShowDiscord(bool connected) {
+            discordLabel.Text = (connected ? "Discord: " + discord.UserName : "Discord is not running") +
+                                (discord.LastError != null ? " (" + discord.LastError + ")" : "");
+            discordLabel.ForeColor = connected ? Theme.Green : Theme.Dim;
+        }
+
+        void ShowJoinRequest(bool visible) {
+            requestLabel.Visible = accept.Visible = decline.Visible = visible;
+        }
+
+        void AnswerJoinRequest(bool yes) {
+            discord.AnswerJoinRequest(requestUserId, yes);
+            ShowJoinRequest(false);
+        }
+
+        // An accepted Discord invite: join the server that its secret names.
+        void JoinServer(string secret) {
+            if (!secret.StartsWith(DiscordIpc.SecretPrefix)) return;
+            mode.SelectedItem = "join";
+            serverAddress.Text = secret.Substring(DiscordIpc.SecretPrefix.Length);
+            SaveFields();
+            Play();
+        }
+
+        void SendPresence() {
+            var activity = new Dictionary<string, object> {
+                { "details", settings.Mode == "host" ? "Hosting" : settings.Mode == "join" ? "Online" : "Offline" },
+                { "timestamps", new Dictionary<string, object> { { "start", gameStart } } }
+            };
+            if (presenceState != null) activity["state"] = presenceState;
+            if (settings.Mode != "offline") {
+                string address = settings.Mode == "host" ? settings.PublicIp : settings.ServerAddress;
+                activity["party"] = new Dictionary<string, object> { { "id", address } };
+                activity["secrets"] = new Dictionary<string, object> { { "join", DiscordIpc.SecretPrefix + address } };
+            }
+            discord.SetActivity(activity);
+        }
+
         void Play() {
-            if (game != null) return;
+            if (!play.Enabled) return;   // building or the game is running
             SaveFields();
             play.Enabled = false;
             SetStatus("Building the mod...");
@@ -257,6 +320,11 @@ namespace RalmeVex {
             foreach (ServerStatus.Player player in answer.Players)
                 roster.Items.Add(player.Name + "  " + player.State +
                                  (player.Vs.Length > 0 ? "  vs " + string.Join(", ", player.Vs) : ""));
+            ServerStatus.Player me = answer.Find(settings.Username);
+            if (game != null && settings.Mode != "offline" && me != null) {
+                presenceState = me.Vs.Length > 0 ? "vs " + string.Join(", ", me.Vs) : me.State;
+                SendPresence();
+            }
         }
 
         void StartGame(string note) {
@@ -277,11 +345,15 @@ namespace RalmeVex {
                 return;
             }
             SetStatus(note ?? "Game running");
+            gameStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            presenceState = null;
+            SendPresence();
         }
 
         // On the process's worker thread.
         void GameExited() {
             Upnp.ClosePorts();
+            discord.SetActivity(null);
             try {
                 BeginInvoke((Action)(() => {
                     game = null;
@@ -295,6 +367,7 @@ namespace RalmeVex {
             SaveFields();
             rosterTimer.Stop();
             Upnp.ClosePorts();
+            discord.Dispose();
             base.OnFormClosing(e);
         }
     }

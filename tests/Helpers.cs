@@ -43,6 +43,12 @@ namespace RalmeVex.Tests {
             Form.Invoke(action);
         }
 
+        // What the roster timer does every 10 s.
+        public void QueryRoster() {
+            Do(() => typeof(LauncherForm).GetMethod("QueryRoster", BindingFlags.NonPublic | BindingFlags.Instance)
+                                         .Invoke(Form, null));
+        }
+
         public void Click(string button) {
             Do(() => Get<Button>(button).PerformClick());
         }
@@ -79,6 +85,14 @@ namespace RalmeVex.Tests {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
             Process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             Process.BeginOutputReadLine();
+        }
+
+        // A game stand-in in a folder of its own, started with the given config.
+        public static StandIn Game(string toml) {
+            string folder = FormDriver.TempDir();
+            File.Copy(Path.Combine(AppDir.Path, "tormetro10.exe"), Path.Combine(folder, "tormetro10.exe"));
+            File.WriteAllText(Path.Combine(folder, "tormetro10.toml"), toml);
+            return new StandIn(Path.Combine(folder, "tormetro10.exe"), "");
         }
 
         public bool Saw(string text) {

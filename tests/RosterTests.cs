@@ -1,8 +1,6 @@
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -44,19 +42,11 @@ namespace RalmeVex.Tests {
             Assert.Null(Query(null));
         }
 
-        // A game stand-in in a folder of its own, started with the given config.
-        static StandIn Game(string toml) {
-            string folder = FormDriver.TempDir();
-            File.Copy(Path.Combine(AppDir.Path, "tormetro10.exe"), Path.Combine(folder, "tormetro10.exe"));
-            File.WriteAllText(Path.Combine(folder, "tormetro10.toml"), toml);
-            return new StandIn(Path.Combine(folder, "tormetro10.exe"), "");
-        }
-
         [Fact]
         public void TheWindowListsThePlayersOfTheServerItJoins() {
-            using (var host = Game("username = \"Hana\"\nmode = \"host\"\n")) {
+            using (var host = StandIn.Game("username = \"Hana\"\nmode = \"host\"\n")) {
                 host.WaitFor("hosting");
-                using (var guest = Game("username = \"Gus\"\nmode = \"join\"\nserver_address = \"127.0.0.1\"\n")) {
+                using (var guest = StandIn.Game("username = \"Gus\"\nmode = \"join\"\nserver_address = \"127.0.0.1\"\n")) {
                     host.WaitFor("Gus joined");
                     using (var form = new FormDriver("username=Gus\nmode=join\nserver_address=127.0.0.1\n")) {
                         ListBox roster = form.Get<ListBox>("roster");
@@ -65,8 +55,7 @@ namespace RalmeVex.Tests {
                                      form.On(() => roster.Items.Cast<string>().ToArray()));
 
                         host.Dispose();
-                        form.Do(() => typeof(LauncherForm).GetMethod("QueryRoster",
-                            BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.Form, null));
+                        form.QueryRoster();
                         FormDriver.WaitFor(() => form.On(() => roster.Items.Count == 1 &&
                             (string)roster.Items[0] == "Server not answering"), "no answer");
                     }
