@@ -11,7 +11,8 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace RalmeVex.Tests {
-    // A pipe server on discord-ipc-0 speaking Discord's framing; it keeps every frame it gets.
+    // A pipe server on discord-ipc-0 speaking Discord's framing: it keeps every frame it gets and
+    // answers each handshake with a READY for Ann.
     sealed class DiscordPipe : IDisposable {
         public readonly List<Tuple<int, string>> Frames = new List<Tuple<int, string>>();
         NamedPipeServerStream pipe;
@@ -28,6 +29,8 @@ namespace RalmeVex.Tests {
                             var body = new byte[BitConverter.ToInt32(head, 4)];
                             Read(server, body);
                             lock (Frames) Frames.Add(Tuple.Create(BitConverter.ToInt32(head, 0), Encoding.UTF8.GetString(body)));
+                            if (BitConverter.ToInt32(head, 0) == 0)
+                                Dispatch("READY", "{\"v\":1,\"user\":{\"id\":\"7\",\"username\":\"ann_d\",\"global_name\":\"Ann\"}}");
                         }
                     } catch (IOException) { }
                 }
@@ -42,10 +45,12 @@ namespace RalmeVex.Tests {
 
         public void Send(int op, string body, int length = -1) {
             byte[] bytes = Encoding.UTF8.GetBytes(body);
-            pipe.Write(BitConverter.GetBytes(op), 0, 4);
-            pipe.Write(BitConverter.GetBytes(length < 0 ? bytes.Length : length), 0, 4);
-            pipe.Write(bytes, 0, bytes.Length);
-            pipe.Flush();
+            lock (Frames) {
+                pipe.Write(BitConverter.GetBytes(op), 0, 4);
+                pipe.Write(BitConverter.GetBytes(length < 0 ? bytes.Length : length), 0, 4);
+                pipe.Write(bytes, 0, bytes.Length);
+                pipe.Flush();
+            }
         }
 
         public void Dispatch(string evt, string data) {
@@ -83,8 +88,6 @@ namespace RalmeVex.Tests {
 
         static FormDriver ReadyForm(DiscordPipe discord, string launcherIni) {
             var form = new FormDriver(launcherIni);
-            discord.WaitFor(0, "client_id");
-            discord.Dispatch("READY", "{\"v\":1,\"user\":{\"id\":\"7\",\"username\":\"ann_d\",\"global_name\":\"Ann\"}}");
             Label label = form.Get<Label>("discordLabel");
             FormDriver.WaitFor(() => form.On(() => label.Text) == "Discord: Ann", "the Discord user");
             return form;
@@ -149,10 +152,10 @@ namespace RalmeVex.Tests {
                 Assert.Equal("{\"n\":5}", discord.WaitFor(4, ""));
                 int sent = discord.Count;
                 discord.Send(2, "{\"code\":1000}");
-                discord.WaitFor(0, "client_id", sent);
+                discord.WaitFor(0, "\"client_id\":\"123\"", sent);
                 sent = discord.Count;
                 discord.Send(1, "", 2 * 1024 * 1024);
-                discord.WaitFor(0, "client_id", sent);
+                discord.WaitFor(0, "\"client_id\":\"123\"", sent);
             }
         }
     }
