@@ -318,13 +318,16 @@ namespace RalmeVex {
                 return;
             }
             foreach (ServerStatus.Player player in answer.Players)
-                roster.Items.Add(player.Name + "  " + player.State +
-                                 (player.Vs.Length > 0 ? "  vs " + string.Join(", ", player.Vs) : ""));
+                roster.Items.Add(player.Name + "  " + player.State + (player.Vs.Length > 0 ? "  " + Versus(player) : ""));
             ServerStatus.Player me = answer.Find(settings.Username);
             if (game != null && settings.Mode != "offline" && me != null) {
-                presenceState = me.Vs.Length > 0 ? "vs " + string.Join(", ", me.Vs) : me.State;
+                presenceState = me.Vs.Length > 0 ? Versus(me) : me.State;
                 SendPresence();
             }
+        }
+
+        static string Versus(ServerStatus.Player player) {
+            return "vs " + string.Join(", ", player.Vs);
         }
 
         void StartGame(string note) {
@@ -354,13 +357,11 @@ namespace RalmeVex {
         void GameExited() {
             Upnp.ClosePorts();
             discord.SetActivity(null);
-            try {
-                BeginInvoke((Action)(() => {
-                    game = null;
-                    play.Enabled = true;
-                    SetStatus("Game closed");
-                }));
-            } catch (InvalidOperationException) { }
+            Ui(() => {
+                game = null;
+                play.Enabled = true;
+                SetStatus("Game closed");
+            });
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e) {

@@ -82,7 +82,7 @@ namespace RalmeVex.Tests {
 
         public StandIn(string exe, string args) {
             Process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
+                UseShellExecute = false, RedirectStandardOutput = true });
             Process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             Process.BeginOutputReadLine();
         }
