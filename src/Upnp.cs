@@ -264,8 +264,8 @@ namespace RalmeVex
 
         /// <summary>
         /// Maps every game port to this LAN address. `externalIp` is the router's public address
-        /// when it reports one. A later call reuses the router found by the first one instead of
-        /// running a fresh discovery.
+        /// when it reports one. A later call reuses the router found by the first one, while it
+        /// still answers there, instead of running a fresh discovery.
         /// </summary>
         public static bool OpenPorts(string lanIp, out string externalIp, out string why)
         {
@@ -275,8 +275,11 @@ namespace RalmeVex
 
             try
             {
-                // Discovery runs only while no control URL is cached. A router that stays silent
-                // is asked again on the next call.
+                // Discovery runs while no control URL is cached, or when the cached one no longer
+                // answers as it did (the router restarted elsewhere, or this machine changed
+                // network). A router that stays silent is asked again on the next call.
+                if (controlUrl != null)
+                    try { Soap("GetExternalIPAddress", ""); } catch { controlUrl = null; }
                 if (controlUrl == null)
                 {
                     foreach (string location in Discover(lanIp))

@@ -55,5 +55,20 @@ namespace RalmeVex.Tests {
                 Assert.False(router.Saw("DeletePortMapping TCP 42100"));
             }
         }
+
+        [Fact]
+        public void ARouterThatRestartsAtAnotherAddressIsFoundAgain() {
+            string externalIp, why;
+            using (Router("")) {
+                Assert.True(Upnp.OpenPorts("10.77.0.2", out externalIp, out why), why);
+                Upnp.ClosePorts();
+            }
+            using (var router = new StandIn(Path.Combine(AppDir.Path, "Router.exe"), "10.77.0.3 203.0.113.8")) {
+                router.WaitFor("router at");
+                Assert.True(Upnp.OpenPorts("10.77.0.2", out externalIp, out why), why);
+                Assert.Equal("203.0.113.8", externalIp);
+                Upnp.ClosePorts();
+            }
+        }
     }
 }
