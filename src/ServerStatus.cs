@@ -16,11 +16,11 @@ namespace RalmeVex
     {
         public sealed class Player
         {
-            public string Name;
             /// <summary>
             /// The name is "" when missing. The player is then listed but Find will only match an
             /// empty name.
             /// </summary>
+            public string Name;
             public string State;      // "menus" when the server gives none
             public string[] Vs;
         }
