@@ -23,7 +23,7 @@ namespace RalmeVex {
         public const string BuiltInDiscordAppId = "YOUR_DISCORD_APP_ID";
         public string DataRoot = "", Ps3Root = "", Username = "", Mode = "offline";
         public string ServerAddress = "", PublicIp = "", Renderer = "regpu";
-        public string DiscordAppId = "YOUR_DISCORD_APP_ID";
+        public string DiscordAppId = BuiltInDiscordAppId;
         public bool FirewallDone;
         public int Version;
 
