@@ -15,7 +15,7 @@ namespace RalmeVex {
 
         static System.Drawing.Text.PrivateFontCollection fonts
             = new System.Drawing.Text.PrivateFontCollection();
-        static System.Drawing.FontFamily heavy, medium;
+        static FontFamily heavy, medium;
 
         /// <summary>
         /// Fonts come from mods\fonts; when that is missing, heavy and medium stay null and Segoe
@@ -32,7 +32,7 @@ namespace RalmeVex {
                 if (System.IO.File.Exists(m)) fonts.AddFontFile(m);
                 // A family whose name contains "Hv" or "Heavy" becomes heavy; any other family
                 // becomes medium.
-                foreach (System.Drawing.FontFamily f in fonts.Families) {
+                foreach (FontFamily f in fonts.Families) {
                     if (f.Name.IndexOf("Hv", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         f.Name.IndexOf("Heavy", StringComparison.OrdinalIgnoreCase) >= 0)
                         heavy = f; else medium = f;
